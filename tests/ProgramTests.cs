@@ -7,9 +7,7 @@ using Xunit;
 
 namespace RennoTra.Tests
 {
-    /// <summary>
-    /// Starts the built program as a user would, from its output folder, and reads its log.
-    /// </summary>
+    // Each test starts the built program as a user would, from its output folder, and reads its log.
     public class ProgramTests : IDisposable
     {
         private const string LockKey = @"SOFTWARE\Lovelysoft\InTouchLock";
@@ -81,7 +79,7 @@ namespace RennoTra.Tests
         [Fact]
         public void LogRunsFromBeginToFinishWithATimestampAboveEachMessage()
         {
-            string[] lines = Run().TrimEnd().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+            string[] lines = Run().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
             Assert.Equal("Begin Startup Wizard Migration...", lines[1]);
             Assert.Equal("Finish Startup Wizard Migration.", lines.Last());
