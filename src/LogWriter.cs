@@ -124,9 +124,11 @@ namespace RennoTra
                 sw.AutoFlush = true;
 
                 // The old file was closed above, so it can be read back and copied across.
-                StreamReader sr = new StreamReader(logfile);
-                sw.Write(sr.ReadToEnd());
-                sr.Close();
+                using (StreamReader sr = new StreamReader(logfile))
+                {
+                    sw.Write(sr.ReadToEnd());
+                    sr.Close();
+                }
             }
             catch
             {
@@ -136,17 +138,15 @@ namespace RennoTra
             // clean up the old, non-perfect file
             try
             {
-                // If the delete fails, logfile keeps the old path even though writing now goes to
-                // newname.
                 File.Delete(logfile);
-                
-                // so we know where to read the logfile from later.
-                logfile = newname;
             }
             catch
             {
                 // do nothing.
             }
+
+            // so we know where to read the logfile from later, even when the delete failed.
+            logfile = newname;
 
             return true;
         }
@@ -165,13 +165,15 @@ namespace RennoTra
         {
             try
             {
-                StreamWriter writer = new StreamWriter(filepath);
-                // This writes the in-memory text, which includes messages that never reached the
-                // file.
-                writer.Write(logtext);
+                using (StreamWriter writer = new StreamWriter(filepath))
+                {
+                    // This writes the in-memory text, which includes messages that never reached
+                    // the file.
+                    writer.Write(logtext);
 
-                writer.Flush();
-                writer.Close();
+                    writer.Flush();
+                    writer.Close();
+                }
             }
             catch
             {

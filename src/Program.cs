@@ -38,10 +38,17 @@ namespace RennoTra
                     Arguments = "-migrate"
                 }
             };
-            StartupWiz.Start();
-            // This polls once a second with no timeout, so the uninstall starts only after the
-            // wizard exits. The exit code is not checked.
-            CheckForProcessComplete(StartupWiz);
+            try
+            {
+                StartupWiz.Start();
+                // This polls once a second with no timeout, so the uninstall starts only after the
+                // wizard exits. The exit code is not checked.
+                CheckForProcessComplete(StartupWiz);
+            }
+            catch (Exception ex)
+            {
+                logger.Write("Error running Startup Wizard: " + ex);
+            }
             StartupWiz.Dispose();
 
             if (UninstallProgram("Tobii Peltemex Windows Settings Utility"))
@@ -81,7 +88,11 @@ namespace RennoTra
                         {
                             logger.Write("Found " + ProgramName);
                             logger.Write("Begin uninstall " + ProgramName);
-                            oAppCheck.InvokeMethod("Uninstall", null);
+                            uint result = Convert.ToUInt32(oAppCheck.InvokeMethod("Uninstall", null));
+                            if (result != 0)
+                            {
+                                throw new Exception("Uninstall returned " + result);
+                            }
                             logger.Write($"{ProgramName} has been removed.");
 
                             // Only the first matching product is uninstalled.

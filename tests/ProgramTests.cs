@@ -29,7 +29,7 @@ namespace RennoTra.Tests
             }
         }
 
-        private string Run()
+        private string Run(bool withWizard = true)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             string temp = Path.Combine(Path.GetTempPath(), "RennoTra.Tests." + Guid.NewGuid());
@@ -38,7 +38,7 @@ namespace RennoTra.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                WorkingDirectory = folder
+                WorkingDirectory = withWizard ? folder : temp
             };
             start.EnvironmentVariables["TMPDIR"] = temp;
             using (Process program = Process.Start(start))
@@ -110,6 +110,11 @@ namespace RennoTra.Tests
             Assert.Equal("-migrate", output.Trim());
             int path = log.IndexOf("Path: " + Path.Combine("Tobii Peltemex", "Startup Wizard", "StartupWizard.exe"));
             Assert.InRange(path, 0, log.IndexOf(Product + " not found."));
+
+            log = Run(false);
+            Assert.Contains("Error running Startup Wizard: ", log);
+            Assert.Contains(Product + " not found.", log);
+            Assert.EndsWith("Finish Startup Wizard Migration." + Environment.NewLine, log);
         }
 
         [Fact]
