@@ -76,9 +76,9 @@ namespace RennoTra
                 // Backslashes and single quotes are escaped for the WQL string literal, e.g.
                 // O'Neil becomes O\'Neil.
                 string escapedName = (ProgramName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher oReturn = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name = '" + escapedName + "'");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name = '" + escapedName + "'");
 
-                foreach (ManagementObject oAppCheck in oReturn.Get())
+                foreach (ManagementObject oAppCheck in searcher.Get())
                 {
                     try
                     {
